@@ -46,10 +46,12 @@ namespace PrisaNix
                     spTelvilor.ReadByte();
                 }
 
-                spTelvilor.Close();
                 success = true;
             }
             catch (TimeoutException)
+            {
+            }
+            finally
             {
                 spTelvilor.Close();
             }
@@ -81,8 +83,6 @@ namespace PrisaNix
                     int b = spTelvilor.ReadByte();
                 }
 
-                spTelvilor.Close();
-
                 // Split() with no arguments splits on whitespace, and the loop keeps the last word
                 // before the first empty one. For "Y 1 12 34" the response is "34", but for "Y  5"
                 // the double space stops the loop at once and leaves the response empty.
@@ -97,8 +97,11 @@ namespace PrisaNix
             }
             catch (TimeoutException)
             {
-                spTelvilor.Close();
                 success = false;
+            }
+            finally
+            {
+                spTelvilor.Close();
             }
 
             return success;

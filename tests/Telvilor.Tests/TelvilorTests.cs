@@ -7,6 +7,7 @@ namespace PrisaNix.Tests
     using System.IO;
     using System.Linq;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Xml;
     using System.Xml.Linq;
     using Xunit;
@@ -260,7 +261,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void AGetReturnsFalseWhenNothingAnswers()
+        public void AGetReturnsFalseWhenNothingAnswersAndAFailedCommandClosesThePort()
         {
             using (var silent = new Device())
             {
@@ -271,7 +272,35 @@ namespace PrisaNix.Tests
                 Assert.False(telvilor.GetTelvilorParameter("Brightness", out value));
                 Assert.True(watch.ElapsedMilliseconds >= 4900);
                 Assert.Equal("", value);
+
+                // The device goes away while a get waits for its reply: the error reaches the
+                // caller, and the port is closed, so it can be pointed at another device.
+                var reading = Task.Run(() => telvilor.GetTelvilorParameter("Brightness", out value));
+                Thread.Sleep(1000);
+                Process.Start("kill", "-KILL " + silent.Process.Id).WaitForExit();
+                Assert.ThrowsAny<Exception>(() => reading.GetAwaiter().GetResult());
             }
+            using (var full = new Device())
+            {
+                // Sets to a stopped device fill its input until a write waits; then the device goes
+                // away, and that port is closed as well.
+                Process.Start("kill", "-STOP " + full.Process.Id).WaitForExit();
+                telvilor.SerialPort = full.Port;
+                var call = Stopwatch.StartNew();
+                var writing = Task.Run(() =>
+                {
+                    while (true)
+                    {
+                        call.Restart();
+                        telvilor.SetTelvilorParameter("Brightness", "42");
+                    }
+                });
+                SpinWait.SpinUntil(() => call.ElapsedMilliseconds > 1000);
+                Process.Start("kill", "-KILL " + full.Process.Id).WaitForExit();
+                Assert.ThrowsAny<Exception>(() => writing.GetAwaiter().GetResult());
+            }
+            telvilor.SerialPort = device.Port;
+            Assert.Equal("0", Get("Contrast"));
         }
 
         [Fact]
