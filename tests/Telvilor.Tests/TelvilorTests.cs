@@ -277,7 +277,7 @@ namespace PrisaNix.Tests
                 // caller, and the port is closed, so it can be pointed at another device.
                 var reading = Task.Run(() => telvilor.GetTelvilorParameter("Brightness", out value));
                 Thread.Sleep(1000);
-                Process.Start("kill", "-KILL " + silent.Process.Id).WaitForExit();
+                silent.Process.Kill();
                 Assert.ThrowsAny<Exception>(() => reading.GetAwaiter().GetResult());
             }
             using (var full = new Device())
@@ -296,11 +296,12 @@ namespace PrisaNix.Tests
                     }
                 });
                 SpinWait.SpinUntil(() => call.ElapsedMilliseconds > 1000);
-                Process.Start("kill", "-KILL " + full.Process.Id).WaitForExit();
+                full.Process.Kill();
                 Assert.ThrowsAny<Exception>(() => writing.GetAwaiter().GetResult());
             }
             telvilor.SerialPort = device.Port;
-            Assert.Equal("0", Get("Contrast"));
+            Assert.True(telvilor.SetTelvilorParameter("Contrast", "25"));
+            Assert.Equal("25", Get("Contrast"));
         }
 
         [Fact]
