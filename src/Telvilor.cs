@@ -282,10 +282,10 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
                     var defaultHS = setoutputpos.Element("DefaultHS");
                     ReturnVal = defaultHS.Value.ToString();
@@ -299,13 +299,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("DefaultVS");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var defaultVS = setoutputpos.Element("DefaultVS");
+                    ReturnVal = defaultVS.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -316,13 +316,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MaxHS");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var maxHS = setoutputpos.Element("MaxHS");
+                    ReturnVal = maxHS.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -333,13 +333,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MinHS");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var minHS = setoutputpos.Element("MinHS");
+                    ReturnVal = minHS.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -350,13 +350,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MaxVS");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var maxVS = setoutputpos.Element("MaxVS");
+                    ReturnVal = maxVS.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -367,13 +367,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MinVS");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var minVS = setoutputpos.Element("MinVS");
+                    ReturnVal = minVS.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -384,13 +384,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MaxHZ");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var maxHZ = setoutputpos.Element("MaxHZ");
+                    ReturnVal = maxHZ.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -401,13 +401,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MaxVZ");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var maxVZ = setoutputpos.Element("MaxVZ");
+                    ReturnVal = maxVZ.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -418,13 +418,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MinHZ");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var minHZ = setoutputpos.Element("MinHZ");
+                    ReturnVal = minHZ.Value.ToString();
                     break;
                 }
                 return ReturnVal;
@@ -435,13 +435,13 @@ namespace PrisaNix
             get
             {
                 string ReturnVal = "";
-                var setsetoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                            select c;
+                var setoutputpositions = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                                         select c;
 
-                foreach (var setoutputpos in setsetoutputpositions)
+                foreach (var setoutputpos in setoutputpositions)
                 {
-                    var defaultHS = setoutputpos.Element("MinVZ");
-                    ReturnVal = defaultHS.Value.ToString();
+                    var minVZ = setoutputpos.Element("MinVZ");
+                    ReturnVal = minVZ.Value.ToString();
                     break;
                 }
                 return ReturnVal;
