@@ -683,9 +683,9 @@ namespace PrisaNix
 
             foreach (var setHStart in setHStarts)
             {
-                var OutputHorizonalStartCmd = setHStart.Element("OutputHorizontalStartCmd");
-                setCmd = setCmd + OutputHorizonalStartCmd.Element("SetValue").Value + " ";
-                setCmd = setCmd + OutputHorizonalStartCmd.Element("FunctionValue").Value + " ";
+                var OutputHorizontalStartCmd = setHStart.Element("OutputHorizontalStartCmd");
+                setCmd = setCmd + OutputHorizontalStartCmd.Element("SetValue").Value + " ";
+                setCmd = setCmd + OutputHorizontalStartCmd.Element("FunctionValue").Value + " ";
                 setCmd = setCmd + hStart + " ";
 
                 setCmd = setCmd + (char)(13);
@@ -711,9 +711,9 @@ namespace PrisaNix
 
             foreach (var setHStart in hStarts)
             {
-                var OutputHorizonalStartCmd = setHStart.Element("OutputHorizontalStartCmd");
-                getCmd = getCmd + OutputHorizonalStartCmd.Element("GetValue").Value + " ";
-                getCmd = getCmd + OutputHorizonalStartCmd.Element("FunctionValue").Value + " ";
+                var OutputHorizontalStartCmd = setHStart.Element("OutputHorizontalStartCmd");
+                getCmd = getCmd + OutputHorizontalStartCmd.Element("GetValue").Value + " ";
+                getCmd = getCmd + OutputHorizontalStartCmd.Element("FunctionValue").Value + " ";
 
                 getCmd = getCmd + (char)(13);
                 retVal = sendGetCmd(getCmd, out hStart);
@@ -727,14 +727,14 @@ namespace PrisaNix
             string getCmd = "Y ";
             vStart = "";
             bool retVal = false;
-            var hStarts = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+            var vStarts = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
                           select c;
 
-            foreach (var setHStart in hStarts)
+            foreach (var setVStart in vStarts)
             {
-                var OutputHorizonalStartCmd = setHStart.Element("OutputVerticalStartCmd");
-                getCmd = getCmd + OutputHorizonalStartCmd.Element("GetValue").Value + " ";
-                getCmd = getCmd + OutputHorizonalStartCmd.Element("FunctionValue").Value + " ";
+                var OutputVerticalStartCmd = setVStart.Element("OutputVerticalStartCmd");
+                getCmd = getCmd + OutputVerticalStartCmd.Element("GetValue").Value + " ";
+                getCmd = getCmd + OutputVerticalStartCmd.Element("FunctionValue").Value + " ";
 
                 getCmd = getCmd + (char)(13);
                 retVal = sendGetCmd(getCmd, out vStart);
@@ -743,19 +743,19 @@ namespace PrisaNix
             return retVal;
         }
 
-        public bool SetVerticalStart(string hStart)
+        public bool SetVerticalStart(string vStart)
         {
             string setCmd = "Y ";
             bool retVal = false;
-            var setHStarts = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+            var setVStarts = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
                              select c;
 
-            foreach (var setHStart in setHStarts)
+            foreach (var setVStart in setVStarts)
             {
-                var OutputHorizonalStartCmd = setHStart.Element("OutputVerticalStartCmd");
-                setCmd = setCmd + OutputHorizonalStartCmd.Element("SetValue").Value + " ";
-                setCmd = setCmd + OutputHorizonalStartCmd.Element("FunctionValue").Value + " ";
-                setCmd = setCmd + hStart + " ";
+                var OutputVerticalStartCmd = setVStart.Element("OutputVerticalStartCmd");
+                setCmd = setCmd + OutputVerticalStartCmd.Element("SetValue").Value + " ";
+                setCmd = setCmd + OutputVerticalStartCmd.Element("FunctionValue").Value + " ";
+                setCmd = setCmd + vStart + " ";
 
                 setCmd = setCmd + (char)(13);
                 retVal = sendSetCmd(setCmd);
@@ -822,14 +822,14 @@ namespace PrisaNix
             string getCmd = "Y ";
             vertZoom = "";
             bool retVal = false;
-            var getHorizZooms = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
-                                select c;
+            var getVertZooms = from c in xdocTelvilor.Elements("SetOutputPositionCmd")
+                               select c;
 
-            foreach (var getHorizZoom in getHorizZooms)
+            foreach (var getVertZoom in getVertZooms)
             {
-                var OutputHorizZoom = getHorizZoom.Element("VertZoomCmd");
-                getCmd = getCmd + OutputHorizZoom.Element("GetValue").Value + " ";
-                getCmd = getCmd + OutputHorizZoom.Element("FunctionValue").Value + " ";
+                var OutputVertZoom = getVertZoom.Element("VertZoomCmd");
+                getCmd = getCmd + OutputVertZoom.Element("GetValue").Value + " ";
+                getCmd = getCmd + OutputVertZoom.Element("FunctionValue").Value + " ";
 
                 getCmd = getCmd + (char)(13);
                 retVal = sendGetCmd(getCmd, out vertZoom);
