@@ -592,7 +592,7 @@ namespace PrisaNix
             bool retFlag = false;
             string factoryResetCommand = "Y ";
             int timeout = 0;
-            string messagebackresponse = "Y ";
+            string pingCommand = "Y ";
             string cmdresponse = "";
             var factoryresets = from c in xdocTelvilor.Elements("FactoryResetCmd")
                                 select c;
@@ -624,14 +624,14 @@ namespace PrisaNix
             // no CR.
             foreach (var pingcmd in pingcmds)
             {
-                messagebackresponse = messagebackresponse + pingcmd.Element("GetValue").Value + " ";
-                messagebackresponse = messagebackresponse + pingcmd.Element("FunctionValue").Value + " ";
-                messagebackresponse = messagebackresponse + (char)13;
+                pingCommand = pingCommand + pingcmd.Element("GetValue").Value + " ";
+                pingCommand = pingCommand + pingcmd.Element("FunctionValue").Value + " ";
+                pingCommand = pingCommand + (char)13;
                 break;
             }
             for (int i = 0; i < timeout / ReadTimeout; i++)
             {
-                if ((retFlag = sendGetCmd(messagebackresponse, out cmdresponse)) == true)
+                if ((retFlag = sendGetCmd(pingCommand, out cmdresponse)) == true)
                 {
                     break;
                 }
@@ -966,10 +966,10 @@ namespace PrisaNix
         {
             setValue = "";
             getValue = "";
-            var type = from c in xdocTelvilor.Elements("Function")
-                       where c.Element("Name").Value.Equals(functionName) 
-                       select c.Element("SetValue") == null ? "" : c.Element("SetValue").Value.ToString();
-            foreach (var m in type)
+            var set = from c in xdocTelvilor.Elements("Function")
+                      where c.Element("Name").Value.Equals(functionName) 
+                      select c.Element("SetValue") == null ? "" : c.Element("SetValue").Value.ToString();
+            foreach (var m in set)
             {
                 setValue = m;
                 break;
@@ -994,24 +994,24 @@ namespace PrisaNix
             List<string> values = new List<string>();
             try
             {
-                var param = from c in xdocTelvilor.Elements("Function")
-                            where c.Element("Name").Value.Equals(functionName)
-                            from p in c.Descendants("Parameter")
-                            from value in p.Descendants("Value")
-                            select value.Element("RangeStart").Value;
+                var rangeStarts = from c in xdocTelvilor.Elements("Function")
+                                  where c.Element("Name").Value.Equals(functionName)
+                                  from p in c.Descendants("Parameter")
+                                  from value in p.Descendants("Value")
+                                  select value.Element("RangeStart").Value;
 
-                foreach (var m in param)
+                foreach (var m in rangeStarts)
                 {
                     values.Add(m.ToString());
                 }
 
-                var param1 = from c in xdocTelvilor.Elements("Function")
-                             where c.Element("Name").Value.Equals(functionName)
-                             from p in c.Descendants("Parameter")
-                             from value in p.Descendants("Value")
-                             select value.Element("RangeEnd").Value;
+                var rangeEnds = from c in xdocTelvilor.Elements("Function")
+                                where c.Element("Name").Value.Equals(functionName)
+                                from p in c.Descendants("Parameter")
+                                from value in p.Descendants("Value")
+                                select value.Element("RangeEnd").Value;
 
-                foreach (var m in param1)
+                foreach (var m in rangeEnds)
                 {
                     values.Add(m.ToString());
                 }
@@ -1058,9 +1058,9 @@ namespace PrisaNix
                 break;
             }
 
-            foreach (var getVal in funcValues)
+            foreach (var funcVal in funcValues)
             {
-                getCmd = getCmd + getVal.Value + " ";
+                getCmd = getCmd + funcVal.Value + " ";
                 break;
             }
 
@@ -1095,7 +1095,7 @@ namespace PrisaNix
                                             .Select(button => button);
 
 
-            IEnumerable<XElement> getCmdValues = (from e in xdocTelvilor.Elements("InputSelectorCmd")
+            IEnumerable<XElement> setCmdValues = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                                   select e)
                                                  .Elements("SetValue")
                                                  .Select(setCmdVal => setCmdVal);
@@ -1105,15 +1105,15 @@ namespace PrisaNix
                                                .Elements("FunctionValue")
                                                .Select(funcVal => funcVal);
 
-            foreach (var getVal in getCmdValues)
+            foreach (var setVal in setCmdValues)
             {
-                setCmd = setCmd + getVal.Value + " ";
+                setCmd = setCmd + setVal.Value + " ";
                 break;
             }
 
-            foreach (var getVal in funcValues)
+            foreach (var funcVal in funcValues)
             {
-                setCmd = setCmd + getVal.Value + " ";
+                setCmd = setCmd + funcVal.Value + " ";
                 break;
             }
 
@@ -1301,16 +1301,16 @@ namespace PrisaNix
                     {
                         // Set Function
                         XmlElement functionElement = saveSettingsDoc.CreateElement("Function");
-                        XmlElement functionNameElment = saveSettingsDoc.CreateElement("Name");
-                        XmlElement functionParamValElment = saveSettingsDoc.CreateElement("ParameterValue");
+                        XmlElement functionNameElement = saveSettingsDoc.CreateElement("Name");
+                        XmlElement functionParamValElement = saveSettingsDoc.CreateElement("ParameterValue");
 
-                        functionNameElment.InnerText = functionName;
-                        functionParamValElment.InnerText = parameter;
+                        functionNameElement.InnerText = functionName;
+                        functionParamValElement.InnerText = parameter;
 
                         rootElement.AppendChild(functionElement);
 
-                        functionElement.AppendChild(functionNameElment);
-                        functionElement.AppendChild(functionParamValElment);
+                        functionElement.AppendChild(functionNameElement);
+                        functionElement.AppendChild(functionParamValElement);
                     }
                 }
             }
