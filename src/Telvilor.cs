@@ -80,7 +80,7 @@ namespace PrisaNix
                 responseline = spTelvilor.ReadLine();
                 while (spTelvilor.BytesToRead > 0)
                 {
-                    int b = spTelvilor.ReadByte();
+                    spTelvilor.ReadByte();
                 }
 
                 // Split() with no arguments splits on whitespace, and the loop keeps the last word
@@ -120,8 +120,7 @@ namespace PrisaNix
         void getInputSelectorText()
         {
             var buttons = (from e in xdocTelvilor.Elements("InputSelectorCmd") select e)
-                         .Elements("Button")
-                         .Select(button => button);
+                         .Elements("Button");
 
             inputSelectorText.Clear();
             foreach (var button in buttons)
@@ -149,8 +148,7 @@ namespace PrisaNix
             foreach (FileInfo fi in Files)
             {
                 XElement xdoc = XElement.Load(fi.FullName);
-                var supportedModelTree = (from e in xdoc.Elements("SupportedModels") select e)
-                                        .Select(supportedModels => supportedModels);
+                var supportedModelTree = from e in xdoc.Elements("SupportedModels") select e;
 
                 var models = supportedModelTree.Elements("ModelNumber")
                         .OrderBy(model => model.Value)
@@ -1039,18 +1037,15 @@ namespace PrisaNix
 
             IEnumerable<XElement> buttons = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                              select e)
-                                            .Elements("Button")
-                                            .Select(button => button);
+                                            .Elements("Button");
 
             IEnumerable<XElement> getCmdValues = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                                   select e)
-                                                 .Elements("GetValue")
-                                                 .Select(getCmdVal => getCmdVal);
+                                                 .Elements("GetValue");
 
             IEnumerable<XElement> funcValues = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                                 select e)
-                                               .Elements("FunctionValue")
-                                               .Select(funcVal => funcVal);
+                                               .Elements("FunctionValue");
 
             foreach (var getVal in getCmdValues)
             {
@@ -1091,19 +1086,16 @@ namespace PrisaNix
 
             IEnumerable<XElement> buttons = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                              select e)
-                                            .Elements("Button")
-                                            .Select(button => button);
+                                            .Elements("Button");
 
 
             IEnumerable<XElement> setCmdValues = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                                   select e)
-                                                 .Elements("SetValue")
-                                                 .Select(setCmdVal => setCmdVal);
+                                                 .Elements("SetValue");
 
             IEnumerable<XElement> funcValues = (from e in xdocTelvilor.Elements("InputSelectorCmd")
                                                 select e)
-                                               .Elements("FunctionValue")
-                                               .Select(funcVal => funcVal);
+                                               .Elements("FunctionValue");
 
             foreach (var setVal in setCmdValues)
             {
