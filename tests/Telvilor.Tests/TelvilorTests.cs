@@ -34,16 +34,16 @@ namespace PrisaNix.Tests
             return value;
         }
 
-        // The jobs
+        // What a caller does
 
         [Fact]
-        public void Job1_ConstructorListsTheModelsOfTheModelFile()
+        public void ConstructorListsTheModelsOfTheModelFile()
         {
             Assert.Equal(new[] { "TV-210", "TV-220" }, new Telvilor().SupportedModels);
         }
 
         [Fact]
-        public void Job2_SelectingAModelLoadsItsFunctionsAndInputs()
+        public void SelectingAModelLoadsItsFunctionsAndInputs()
         {
             var modelFile = Path.Combine(Directory.GetCurrentDirectory(), "Telvilor.xml");
             Assert.Equal(new[] { "Brightness", "Contrast", "Aspect Ratio" }, telvilor.SupportedFunctions);
@@ -57,7 +57,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job3_DescribesTheModelFromItsFile()
+        public void DescribesTheModelFromItsFile()
         {
             string setValue;
             string getValue;
@@ -73,14 +73,14 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job4_GetReadsANumberFromTheDevice()
+        public void GetReadsANumberFromTheDevice()
         {
             Assert.True(telvilor.SetTelvilorParameter("Brightness", "50"));
             Assert.Equal("50", Get("Brightness"));
         }
 
         [Fact]
-        public void Job5_SetOfAnEnumeratedFunctionSendsTheValueAtThatPosition()
+        public void SetOfAnEnumeratedFunctionSendsTheValueAtThatPosition()
         {
             Assert.True(telvilor.SetTelvilorParameter("Aspect Ratio", "2"));
             Assert.True(device.Received("Y 1 12 8") >= 0);
@@ -88,7 +88,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job6_FactoryResetClearsTheDeviceAndPingsIt()
+        public void FactoryResetClearsTheDeviceAndPingsIt()
         {
             Assert.True(telvilor.SetTelvilorParameter("Contrast", "70"));
             Assert.True(telvilor.SendFactoryReset());
@@ -98,7 +98,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job7_ResetToVgaSendsResolutionAndRefreshRate()
+        public void ResetToVgaSendsResolutionAndRefreshRate()
         {
             Assert.True(telvilor.SendResetToVGA());
             Assert.True(device.Received("Y 1 30 0") >= 0);
@@ -106,7 +106,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job8_OutputPositionIsSetSavedAndReadBack()
+        public void OutputPositionIsSetSavedAndReadBack()
         {
             string hStart;
             string vStart;
@@ -121,7 +121,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job9_ZoomIsSetAfterTheAspectRatioAndReadBack()
+        public void ZoomIsSetAfterTheAspectRatioAndReadBack()
         {
             string horizZoom;
             string vertZoom;
@@ -134,7 +134,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job10_OutputModeIsSetAndSaved()
+        public void OutputModeIsSetAndSaved()
         {
             Assert.True(telvilor.SetCurrentOutMode());
             Assert.True(telvilor.SaveOutputMode());
@@ -143,7 +143,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job11_InputSelectorShowsTheButtonThatWasSet()
+        public void InputSelectorShowsTheButtonThatWasSet()
         {
             List<bool> buttons;
             Assert.True(telvilor.SetInputSelectorValue(2));
@@ -152,7 +152,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job12_BlankIsSetAndReadBack()
+        public void BlankIsSetAndReadBack()
         {
             bool blank;
             Assert.True(telvilor.SetBlankValue("1"));
@@ -164,7 +164,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job13_FreezeIsSetAndReadBack()
+        public void FreezeIsSetAndReadBack()
         {
             bool freeze;
             Assert.True(telvilor.SetFreezeValue("1"));
@@ -176,7 +176,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job14_SaveSettingsWritesEveryFunctionAndReportsProgress()
+        public void SaveSettingsWritesEveryFunctionAndReportsProgress()
         {
             var path = Path.GetTempFileName();
             var progress = new List<int>();
@@ -204,7 +204,7 @@ namespace PrisaNix.Tests
         }
 
         [Fact]
-        public void Job15_LoadSettingsSetsTheSavedValuesThenSendsAfterLoadCmds()
+        public void LoadSettingsSetsTheSavedValuesThenSendsAfterLoadCmds()
         {
             var path = Path.GetTempFileName();
             telvilor.SetTelvilorParameter("Brightness", "25");
